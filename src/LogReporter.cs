@@ -60,7 +60,7 @@ internal static class LogReporter
 
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
             using var response = await http.PostAsync("https://api.usbshare.example/api/log", content).ConfigureAwait(false);
-            if (response.StatusCode == HttpStatusCode.TooManyRequests)
+            if (response.StatusCode == (HttpStatusCode)429)
                 return -1;
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             if (doc.RootElement.TryGetProperty("status", out var status) && status.GetString() == "ok" &&

@@ -872,8 +872,8 @@ internal sealed class MainForm2 : Form
         };
         _autoStartCb.CheckedChanged += _autoStartChanged;
         _winStartCb.CheckedChanged += _winStartChanged;
-        _tunnel.add_LineReceived(new Action<string>(onTunnelLine));
-        _tunnel.add_LineReceived(new Action(onTunnelExited));
+        _tunnel.LineReceived += new Action<string>(onTunnelLine);
+        _tunnel.Exited += new Action(onTunnelExited);
         _pulseTimer.Tick += _onTick;
         _heartbeatTimer.Tick += _onFiveMin;
         _clockTimer.Tick += _onSecond;
@@ -1127,7 +1127,7 @@ internal sealed class MainForm2 : Form
         // animation still running.
         int version = ++_paneVersion;
         // The slide distance is 22 px at 96 DPI and scales with the screen, e.g. 33 px at 144 DPI.
-        int offset = (int)(22 * DeviceDpi / 96f);
+        int offset = (int)(22 * CurrentAutoScaleDimensions.Width / 96f);
         _actSub.Top = offset;
         foreach ((Control control, Color _) in _fadeControls)
         {
@@ -2171,9 +2171,9 @@ internal sealed class MainForm2 : Form
             // The gate reads the mode and the allow list through callbacks on each connection, so
             // changes in the security dialog apply without a restart.
             UsbTunnelGate gate = new UsbTunnelGate(localPort, new Func<GuardMode>(loadGuardMode), new Func<string, bool>(isAllowedIp), new Func<string, Task<bool>>(_confirmAllowed));
-            gate.add_ClientConnected(new Action<string>(onClientConnected));
-            gate.add_ClientDisconnected(new Action<string>(onClientDisconnected));
-            gate.add_ClientConnected(new Action<string, string>(onClientEvent));
+            gate.ClientConnected += new Action<string>(onClientConnected);
+            gate.ClientDisconnected += new Action<string>(onClientDisconnected);
+            gate.AccessDecision += new Action<string, string>(onClientEvent);
             gate.Start();
             _gate = gate;
         }

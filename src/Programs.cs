@@ -100,8 +100,8 @@ internal static class DownloadService
         {
             response.EnsureSuccessStatusCode();
             var total = response.Content.Headers.ContentLength ?? -1;
-            await using var input = await response.Content.ReadAsStreamAsync();
-            await using var output = File.Create(file);
+            using var input = await response.Content.ReadAsStreamAsync();
+            using var output = File.Create(file);
             var buffer = new byte[81920];
             long got = 0;
             int last = -1, read;
@@ -122,7 +122,7 @@ internal static class DownloadService
         if (item.Sha256.Length > 0)
         {
             string hash;
-            await using (var verify = File.OpenRead(file))
+            using (var verify = File.OpenRead(file))
             {
                 hash = Convert.ToHexString(await SHA256.HashDataAsync(verify));
             }
@@ -138,7 +138,18 @@ internal static class DownloadService
             var dest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Downloads", "Soltadex", Path.GetFileNameWithoutExtension(file));
             Directory.CreateDirectory(dest);
-            ZipFile.ExtractToDirectory(file, dest, overwriteFiles: true);
+            using (var zip = ZipFile.OpenRead(file))
+            {
+                // Same as ExtractToDirectory with overwrite, which net48 lacks: files stay inside dest.
+                var root = Path.GetFullPath(dest) + Path.DirectorySeparatorChar;
+                foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0))
+                {
+                    var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                    if (!target.StartsWith(root, StringComparison.Ordinal)) throw new IOException("Bad entry in " + file);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    entry.ExtractToFile(target, overwrite: true);
+                }
+            }
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + dest + "\"") { UseShellExecute = true });
         }
         else

@@ -76,7 +76,7 @@ namespace App.Tunnel
             while (!token.IsCancellationRequested)
             {
                 TcpClient? incoming;
-                try { incoming = await listener!.AcceptTcpClientAsync(token); }
+                try { incoming = await listener!.AcceptTcpClientAsync(); }
                 catch
                 {
                     if (token.IsCancellationRequested) break;
@@ -273,10 +273,10 @@ namespace App.Tunnel
             // and drops the header bytes.
             if (cmd != 0x1) return ("unknown", null);
             if (fam == 0x1 && addrLen >= 12)
-                return (new IPAddress(rest.AsSpan(0, 4)).ToString(), null);
+                return (new IPAddress(rest.AsSpan(0, 4).ToArray()).ToString(), null);
             if (fam == 0x2 && addrLen >= 36)
             {
-                var ip = new IPAddress(rest.AsSpan(0, 16));
+                var ip = new IPAddress(rest.AsSpan(0, 16).ToArray());
                 // IPv4-mapped IPv6 sources are turned back into IPv4 so the allow list and block
                 // tables see one form per computer.
                 return ((ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString(), null);
