@@ -1001,7 +1001,7 @@ internal sealed class MainForm2 : Form
             {
                 using (TcpClient client = new TcpClient())
                 {
-                    Task connectTask = client.ConnectAsync("1.1.1.1", 443);
+                    Task connectTask = client.ConnectAsync(_settings.InternetCheckHost, 443);
                     // Internet counts as up only if a TCP connect to port 443 completes within 4
                     // s.
                     internetOk = await Task.WhenAny(connectTask, Task.Delay(4000)) == connectTask && client.Connected;

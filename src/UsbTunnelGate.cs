@@ -156,7 +156,7 @@ namespace App.Tunnel
         private async Task<bool> RequestAccess(string ip)
         {
             var mode = getGuardMode();
-            if (mode == GuardMode.Off) return true;
+            if (mode == GuardMode.Open) return true;
             if (isAllowedIp(ip)) return true;
             if (IsAutoBlocked(ip)) return false;
             if (mode == GuardMode.AllowedOnly)
