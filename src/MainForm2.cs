@@ -1502,6 +1502,7 @@ internal sealed class MainForm2 : Form
                 _pulseTimer.Start();
                 _heartbeatTimer.Start();
                 _clockTimer.Start();
+                _session.Start();
             }
             catch (Exception)
             {
