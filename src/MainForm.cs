@@ -193,7 +193,7 @@ internal sealed class MainForm : Form
         }
     }
 
-    private void RenderDevices(System.Collections.Generic.List<DeviceEntry> all)
+    private void RenderDevices(System.Collections.Generic.List<PortInfo> all)
     {
         _list.SuspendLayout();
         // Controls.Clear only detaches children, so each card is disposed first to release its
@@ -236,7 +236,7 @@ internal sealed class MainForm : Form
         _list.ResumeLayout();
     }
 
-    private Panel CreateDeviceCard(DeviceEntry d)
+    private Panel CreateDeviceCard(PortInfo d)
     {
         var accent = ModeAccent(d.Mode);
 
@@ -281,7 +281,7 @@ internal sealed class MainForm : Form
 
         var driver = new Label
         {
-            Text = d.DriverOk ? "✓ Driver OK" : "✕ " + d.Status,
+            Text = d.DriverOk ? "✓ Driver OK" : "✕ " + d.DriverMsg,
             ForeColor = d.DriverOk ? GreenOk : RedError,
             Font = new Font("Segoe UI Semibold", 9.5f),
             AutoSize = true,
