@@ -3,11 +3,12 @@
 # Makes a local CA and a certificate for api.usbshare.example and dl.usbshare.example in
 # stubs/server/certs (never committed), trusts the CA system-wide (update-ca-certificates;
 # Debian's ca-certificates-mono then syncs Mono's store) and maps both names to 127.0.0.1.
+# Each CA gets a name of its own: Mono keeps the first certificate it saw under a name.
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p certs
 if [ ! -f certs/server.pfx ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Soltadex stub CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Soltadex stub CA $(date +%s%N)" \
     -keyout certs/ca.key -out certs/ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=api.usbshare.example" \
     -keyout certs/server.key -out certs/server.csr 2>/dev/null
