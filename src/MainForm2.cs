@@ -2389,6 +2389,8 @@ internal sealed class MainForm2 : Form
         }
         catch
         {
+            // Mono can't shell-open a URL; the desktop's URL opener can.
+            try { Process.Start("xdg-open", url); } catch { }
         }
     }
 
