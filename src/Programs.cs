@@ -85,7 +85,9 @@ internal static class DownloadService
     {
         if (!item.IsFile)
         {
-            Process.Start(new ProcessStartInfo(item.Url) { UseShellExecute = true });
+            try { Process.Start(new ProcessStartInfo(item.Url) { UseShellExecute = true }); }
+            // Mono can't shell-open a URL; the desktop's URL opener can.
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", item.Url); }
             return;
         }
 
