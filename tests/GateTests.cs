@@ -49,7 +49,8 @@ public class GateTests : IDisposable
         _mode = GuardMode.Open;
         Assert.True(Passes("203.0.113.1"));
         Assert.Empty(_asked);
-        Assert.True(_gate.BytesFromTech >= 3 && _gate.BytesToTech >= 3);
+        // The relay counts a chunk just after writing it on.
+        Assert.True(SpinWait.SpinUntil(() => _gate.BytesFromTech >= 3 && _gate.BytesToTech >= 3, 2000));
     }
 
     [Fact]
