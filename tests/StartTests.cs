@@ -108,6 +108,8 @@ public class StartTests
         Ui.Find<CheckBox>(form, "Start with Windows").Checked = false;
         Assert.False(StartupRegistry.IsEnabled());
 
+        // Device Manager is a Windows program: here both ways of opening it fail quietly.
+        Ui.Find<Button>(form, "Device Manager").PerformClick();
         Ui.Find<Button>(form, "Copy endpoint").PerformClick();
         Assert.Equal("203.0.113.9:40001", Clipboard.GetText());
 
