@@ -9,7 +9,6 @@ internal sealed class TunnelRunner : IDisposable
 {
     private readonly object _gate = new();
     private Process? _process;
-    private StreamWriter? _log;
 
     /// <summary>tunnel.log beside settings.json; LogReporter sends its tail to support.</summary>
     public static string LogPath => Path.Combine(Soltadex.UsbShare.Settings.Folder, "tunnel.log");
@@ -43,18 +42,14 @@ internal sealed class TunnelRunner : IDisposable
         process.OutputDataReceived += (_, e) => OnLine(log, e.Data);
         process.ErrorDataReceived += (_, e) => OnLine(log, e.Data);
         process.Exited += (_, _) => OnExited(process, log);
-        lock (_gate)
-        {
-            _log = log;
-            _process = process;
-        }
+        lock (_gate) _process = process;
         try
         {
             process.Start();
         }
         catch
         {
-            lock (_gate) { _process = null; _log = null; }
+            lock (_gate) _process = null;
             process.Dispose();
             log.Dispose();
             throw;
@@ -103,7 +98,7 @@ internal sealed class TunnelRunner : IDisposable
         try { LastExitCode = process.ExitCode; } catch { }
         lock (_gate)
         {
-            if (_process == process) { _process = null; _log = null; }
+            if (_process == process) _process = null;
         }
         lock (log) log.Dispose();
         process.Dispose();
