@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Windows.Forms;
 using App.Tunnel;
 using Soltadex.UsbShare;
@@ -34,14 +35,48 @@ public class StartTests
     });
 
     [Fact]
-    public void TrayStartWithASavedKeyKeepsTheWindowHidden() => Ui.Run(() =>
+    public void TrayStartChecksTheSavedKeyWithNoWindowShown()
     {
-        SavedKey();
-        using var form = new MainForm2(true);
-        form.Show();
-        Assert.True(Ui.Pump(() => Ui.All(form).Any(c => c.Text == "License not verified")));
-        Assert.False(form.Visible);
-    });
+        // Started as "Start with Windows" starts it: the built program with --tray, in a home
+        // holding a saved activated key.
+        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(home, ".config/Soltadex/UsbShare")).FullName;
+        File.WriteAllText(Path.Combine(folder, "settings.json"),
+            "{\"Key\":\"TSAFT-AB12-CD34-EF56\",\"Activated\":true,\"InternetCheckHost\":\"127.0.0.1\"}");
+        var windowsAtCheck = new List<int>();
+        using var server = new HttpsListener((path, _) =>
+        {
+            if (path == "/api/check") lock (windowsAtCheck) windowsAtCheck.Add(ShownWindows());
+            return (503, new byte[0]);
+        });
+        var start = new ProcessStartInfo("mono", "SoltadexUsbShare.exe --tray")
+        {
+            WorkingDirectory = Path.Combine(HttpsListener.Root, "src/bin/Debug/net48"),
+            UseShellExecute = false
+        };
+        start.EnvironmentVariables["HOME"] = home;
+        start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+        using var app = Process.Start(start)!;
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => { lock (windowsAtCheck) return windowsAtCheck.Count > 0; }, 30000));
+            Assert.Equal(0, windowsAtCheck[0]);
+        }
+        finally
+        {
+            app.Kill();
+        }
+    }
+
+    // The program's windows that are shown on the display, found by their title.
+    private static int ShownWindows()
+    {
+        using var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"Soltadex USB Share\"")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var found = search.StandardOutput.ReadToEnd();
+        search.WaitForExit();
+        return found.Split('\n').Count(line => line.Trim().Length > 0);
+    }
 
     [Fact]
     public void ActivationRefusesBadKeysAndSavesOnlyAnAcceptedOne() => Ui.Run(() =>
