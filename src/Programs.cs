@@ -98,26 +98,7 @@ internal static class DownloadService
         Directory.CreateDirectory(folder);
         var file = Path.Combine(folder, FileNameFor(Path.GetFileName(uri.AbsolutePath), ext));
 
-        using (var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead))
-        {
-            response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength ?? -1;
-            using var input = await response.Content.ReadAsStreamAsync();
-            using var output = File.Create(file);
-            var buffer = new byte[81920];
-            long got = 0;
-            int last = -1, read;
-            while ((read = await input.ReadAsync(buffer)) > 0)
-            {
-                await output.WriteAsync(buffer.AsMemory(0, read));
-                got += read;
-                if (total > 0)
-                {
-                    var pct = (int)(got * 100 / total);
-                    if (pct != last) { last = pct; progress.Report(pct); }
-                }
-            }
-        }
+        await SaveAsync(uri, file, progress);
 
         // A downloaded program is run, so prove it is exactly the one the search vouched
         // for before letting it anywhere near the customer's PC.
@@ -157,6 +138,29 @@ internal static class DownloadService
         else
         {
             Process.Start(new ProcessStartInfo(file) { UseShellExecute = true, WorkingDirectory = folder });
+        }
+    }
+
+    /// <summary>Saves what uri answers in file, reporting percent when the size is known.</summary>
+    internal static async Task SaveAsync(Uri uri, string file, IProgress<int> progress)
+    {
+        using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
+        var total = response.Content.Headers.ContentLength ?? -1;
+        using var input = await response.Content.ReadAsStreamAsync();
+        using var output = File.Create(file);
+        var buffer = new byte[81920];
+        long got = 0;
+        int last = -1, read;
+        while ((read = await input.ReadAsync(buffer)) > 0)
+        {
+            await output.WriteAsync(buffer.AsMemory(0, read));
+            got += read;
+            if (total > 0)
+            {
+                var pct = (int)(got * 100 / total);
+                if (pct != last) { last = pct; progress.Report(pct); }
+            }
         }
     }
 }

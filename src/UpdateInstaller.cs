@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
@@ -9,11 +8,6 @@ namespace App.Tunnel;
 /// SHA-256, and starts it.</summary>
 internal static class UpdateInstaller
 {
-    private static readonly HttpClient http = new()
-    {
-        Timeout = TimeSpan.FromMinutes(30)
-    };
-
     /// <summary>Only https, and only the product's own download host.</summary>
     public static bool IsAllowedUrl(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps &&
@@ -31,21 +25,7 @@ internal static class UpdateInstaller
         var name = Path.GetFileName(uri.AbsolutePath);
         var file = Path.Combine(folder, name.Length > 0 ? name : "SoltadexUsbShareSetup.exe");
 
-        using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
-        response.EnsureSuccessStatusCode();
-        var total = response.Content.Headers.ContentLength ?? -1;
-        using var input = await response.Content.ReadAsStreamAsync();
-        using var output = File.Create(file);
-        var buffer = new byte[81920];
-        long got = 0;
-        int last = -1, read;
-        while ((read = await input.ReadAsync(buffer, 0, buffer.Length)) > 0)
-        {
-            await output.WriteAsync(buffer, 0, read);
-            got += read;
-            var pct = total > 0 ? (int)(got * 100 / total) : -1;
-            if (pct >= 0 && pct != last) { last = pct; progress.Report(pct); }
-        }
+        await DownloadService.SaveAsync(uri, file, progress);
         return file;
     }
 
