@@ -37,26 +37,20 @@ public class StartTests
     [Fact]
     public void TrayStartChecksTheSavedKeyWithNoWindowShown()
     {
-        // Started as "Start with Windows" starts it: the built program with --tray, in a home
-        // holding a saved activated key.
-        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        var folder = Directory.CreateDirectory(Path.Combine(home, ".config/Soltadex/UsbShare")).FullName;
-        File.WriteAllText(Path.Combine(folder, "settings.json"),
-            "{\"Key\":\"TSAFT-AB12-CD34-EF56\",\"Activated\":true,\"InternetCheckHost\":\"127.0.0.1\"}");
+        // Started as "Start with Windows" starts it: the built program with --tray, in this home
+        // (tests/run's own), holding a saved activated key.
+        SavedKey();
         var windowsAtCheck = new List<int>();
         using var server = new HttpsListener((path, _) =>
         {
             if (path == "/api/check") lock (windowsAtCheck) windowsAtCheck.Add(ShownWindows());
             return (503, new byte[0]);
         });
-        var start = new ProcessStartInfo("mono", "SoltadexUsbShare.exe --tray")
+        using var app = Process.Start(new ProcessStartInfo("mono", "SoltadexUsbShare.exe --tray")
         {
             WorkingDirectory = Path.Combine(HttpsListener.Root, "src/bin/Debug/net48"),
             UseShellExecute = false
-        };
-        start.EnvironmentVariables["HOME"] = home;
-        start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-        using var app = Process.Start(start)!;
+        })!;
         try
         {
             Assert.True(SpinWait.SpinUntil(() => { lock (windowsAtCheck) return windowsAtCheck.Count > 0; }, 30000));
