@@ -154,7 +154,7 @@ internal sealed class MainForm2 : Form
     {
         _startVisible = !startHidden;
         _session = new SessionController(_settings);
-        _session.AddExpiredHandler(new Action<string>(onSessionMessage));
+        _session.AddMessageHandler(new Action<string>(onSessionMessage));
         _session.AddStateChangedHandler(new Action(updateSessionButton));
         _session.AddExpiredHandler(new Action(onSessionExpired));
         Text = "Soltadex USB Share";

@@ -28,7 +28,7 @@ internal sealed class SessionController
         : null;
 
     /// <summary>A message for the user (shown as a balloon).</summary>
-    public void AddExpiredHandler(Action<string> handler) => Message += handler;
+    public void AddMessageHandler(Action<string> handler) => Message += handler;
 
     public void AddStateChangedHandler(Action handler) => StateChanged += handler;
 
