@@ -123,11 +123,15 @@ namespace App.Tunnel
                     }
 
                     // Several connections from one address share one entry; scanCount counts them
-                    // so Connected fires on the first and Disconnected on the last.
-                    var info = clientCount.GetOrAdd(remoteIp, _ => new ConnectionInfo { IpAddress = remoteIp, Since = DateTime.Now });
-                    counted = true;
-                    if (Interlocked.Increment(ref info.scanCount) == 1)
-                        ClientConnected?.Invoke(remoteIp);
+                    // so Connected fires on the first and Disconnected on the last. The lock keeps
+                    // a last connection's removal from racing a new one taking the same entry.
+                    lock (clientCount)
+                    {
+                        var info = clientCount.GetOrAdd(remoteIp, _ => new ConnectionInfo { IpAddress = remoteIp, Since = DateTime.Now });
+                        counted = true;
+                        if (Interlocked.Increment(ref info.scanCount) == 1)
+                            ClientConnected?.Invoke(remoteIp);
+                    }
 
                     using var relayCts = CancellationTokenSource.CreateLinkedTokenSource(token);
                     await Task.WhenAny(
@@ -145,10 +149,13 @@ namespace App.Tunnel
                 try { incoming.Dispose(); } catch { }
                 // counted stays false until the entry was incremented, so refused or failed
                 // connections never decrement another connection's count.
-                if (counted && clientCount.TryGetValue(remoteIp, out var ci) && Interlocked.Decrement(ref ci.scanCount) <= 0)
+                lock (clientCount)
                 {
-                    clientCount.TryRemove(remoteIp, out _);
-                    ClientDisconnected?.Invoke(remoteIp);
+                    if (counted && clientCount.TryGetValue(remoteIp, out var ci) && Interlocked.Decrement(ref ci.scanCount) <= 0)
+                    {
+                        clientCount.TryRemove(remoteIp, out _);
+                        ClientDisconnected?.Invoke(remoteIp);
+                    }
                 }
             }
         }
