@@ -187,8 +187,12 @@ namespace App.Tunnel
             }
 
             // GetOrAdd makes simultaneous connections from one address share a single prompt
-            // instead of asking once per connection.
-            return await ipAsking.GetOrAdd(ip, _ => Ask(ip));
+            // instead of asking once per connection. A prompt that answers at once finishes before
+            // GetOrAdd stores its task, so that task (and never a newer one) is removed here too.
+            Task<bool> asking = ipAsking.GetOrAdd(ip, _ => Ask(ip));
+            bool verdict = await asking;
+            ((ICollection<KeyValuePair<string, Task<bool>>>)ipAsking).Remove(new(ip, asking));
+            return verdict;
         }
 
         private async Task<bool> Ask(string ip)
