@@ -292,6 +292,9 @@ internal sealed class MainForm : Form
         card.Controls.Add(modeLabel);
         card.Controls.Add(ids);
         card.Controls.Add(driver);
+        // Disposing a label leaves the font it was given, so the card's three fonts go with it.
+        var fonts = new[] { modeLabel.Font, ids.Font, driver.Font };
+        card.Disposed += (_, _) => { foreach (var f in fonts) f.Dispose(); };
         return card;
     }
 
