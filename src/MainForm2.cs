@@ -36,6 +36,7 @@ internal sealed class MainForm2 : Form
     private readonly System.Windows.Forms.Timer _tunnelCheckTimer = new System.Windows.Forms.Timer { Interval = 5000 }; // auto-retry
     private readonly NotifyIcon _tray = new NotifyIcon();
     private UsbTunnelGate? _gate;
+    private ContextMenuStrip? _licenseMenu;
     // Read from the gate's thread, rebuilt on the UI thread.
     private volatile string[] _allowedCache = Array.Empty<string>();
     private Label _endpointCaption;
@@ -951,6 +952,9 @@ internal sealed class MainForm2 : Form
             }
         });
 
+        // Each click builds a new menu, so the one shown before is disposed.
+        _licenseMenu?.Dispose();
+        _licenseMenu = menu;
         menu.Show(Cursor.Position);
     }
 
@@ -2408,6 +2412,7 @@ internal sealed class MainForm2 : Form
             _tray.Dispose();
             _tunnel.Dispose();
             _gate?.Dispose();
+            _licenseMenu?.Dispose();
         }
         base.Dispose(disposing);
     }
